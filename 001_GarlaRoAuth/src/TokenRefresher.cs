@@ -1,0 +1,7 @@
+namespace GarlaRo.Auth
+{
+    public interface TokenRefresher
+    {
+        OAuth2Token RefreshAccessToken(string refreshToken);
+    }
+}
