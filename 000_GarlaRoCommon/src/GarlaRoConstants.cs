@@ -1,0 +1,7 @@
+namespace GarlaRo.Common.Util
+{
+    public class GarlaRoConstants
+    {
+        public const string LEVEL_INFO = "INFO";
+    }
+}
