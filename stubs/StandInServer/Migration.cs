@@ -1,6 +1,7 @@
 // STAND-IN: the migration server's side of the stand-in server (see Program.cs).
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -50,7 +51,7 @@ namespace GarlaRo.StandIn
 
         private readonly List<CsvUpload> csvUploads = new List<CsvUpload>();
 
-        private string Migration(string path, Dictionary<string, string> fields, byte[] body, string contentType)
+        private string Migration(string path, NameValueCollection fields, byte[] body, string contentType)
         {
             if (path == "/api/upload")
             {
@@ -58,7 +59,7 @@ namespace GarlaRo.StandIn
             }
             // A request without a zuid, or with one of zero, acts for the signed-in user.
             long zuid = users[conf["user_email"]];
-            string zuidText = Get(fields, "zuid");
+            string zuidText = fields["zuid"];
             if (!string.IsNullOrEmpty(zuidText) && zuidText != "0")
             {
                 long.TryParse(zuidText, out zuid);
@@ -70,7 +71,7 @@ namespace GarlaRo.StandIn
             switch (path)
             {
                 case "/api/migration":
-                    return MigrationMode(Get(fields, "mode"), zuid, fields, body);
+                    return MigrationMode(fields["mode"], zuid, fields, body);
                 case "/api/calendar":
                     int events = CountOf(body, "BEGIN:VEVENT");
                     return events > 0 ? "success: " + events + " events imported" : "failure: no events";
@@ -82,40 +83,41 @@ namespace GarlaRo.StandIn
             }
         }
 
-        private string MigrationMode(string mode, long zuid, Dictionary<string, string> fields, byte[] body)
+        private string MigrationMode(string mode, long zuid, NameValueCollection fields, byte[] body)
         {
             Job job;
-            jobs.TryGetValue(Get(fields, "jobId") ?? "", out job);
+            jobs.TryGetValue(fields["jobId"] ?? "", out job);
             switch (mode)
             {
                 case "getCurrentUserZuid":
                     return "STATUS=success:ZUID=" + zuid;
                 case "verifyUsersList":
-                    return "STATUS=SUCCESS:RESULT=" + string.Join(",", Get(fields, "ulist").Split(',').Select(email => email + "|" + (users.ContainsKey(email) ? users[email] : -1)));
+                    return "STATUS=SUCCESS:RESULT=" + string.Join(",", fields["ulist"].Split(',').Select(email => email + "|" + (users.ContainsKey(email) ? users[email] : -1)));
                 case "getDomainList":
                     return conf["org_admin"] == "true" ? "STATUS=SUCCESS:DOMAINS=" + conf["domains"] + ":USERLIMIT=" + conf["user_limit"] : "STATUS=ERROR:CODE=403:REASON=Invalid Org admin";
                 case "checkAndAddFolder":
-                    string folderName = Get(fields, "foldername");
+                    string folderName = fields["foldername"];
                     if (string.IsNullOrEmpty(folderName))
                     {
                         return Failure("Folder name is empty");
                     }
-                    return "STATUS=success:FOLDERID=" + Folder(zuid, Get(fields, "parentfolderid"), folderName);
+                    return "STATUS=success:FOLDERID=" + Folder(zuid, fields["parentfolderid"], folderName);
                 case "bulkCheckAndAddFolder":
                     var result = new Dictionary<string, long>();
-                    foreach (string folderPath in JSON.Deserialize<string[]>(Get(fields, "folderPaths")))
+                    foreach (string folderPath in JSON.Deserialize<string[]>(fields["folderPaths"]))
                     {
                         string parent = null;
                         foreach (string name in folderPath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
                         {
-                            parent = Folder(zuid, parent, name).ToString();
-                            result[folderPath] = long.Parse(parent);
+                            long folderId = Folder(zuid, parent, name);
+                            parent = folderId.ToString();
+                            result[folderPath] = folderId;
                         }
                     }
                     return JSON.Serialize(new { status = "success", result = result });
                 case "addPSTEntry":
-                    string fileKey = Get(fields, "fileKey");
-                    if (string.IsNullOrEmpty(Get(fields, "jobId")))
+                    string fileKey = fields["fileKey"];
+                    if (string.IsNullOrEmpty(fields["jobId"]))
                     {
                         job = new Job { Id = NextId() };
                         jobs[job.Id.ToString()] = job;
@@ -128,7 +130,7 @@ namespace GarlaRo.StandIn
                     {
                         return Failure("Invalid fileKey");
                     }
-                    var entry = new Entry { Id = NextId(), FileName = Get(fields, "fileName"), FolderId = long.Parse(Get(fields, "currFolderId")), FileKey = fileKey };
+                    var entry = new Entry { Id = NextId(), FileName = fields["fileName"], FolderId = long.Parse(fields["currFolderId"]), FileKey = fileKey };
                     job.Entries.Add(entry);
                     return "STATUS=success:JOBID=" + job.Id + ":IMPORTID=" + entry.Id;
                 case "migrateNotes":
@@ -141,9 +143,9 @@ namespace GarlaRo.StandIn
                     csvUploads.Add(new CsvUpload { Zuid = zuid, Mode = mode, Time = DateTimeUtl.GetCurrentUnixTimeStamp(), Rows = rows });
                     return "STATUS=success:TASKID=" + NextId();
                 case "getNotesMigrationStatus":
-                    return CsvStatus(zuid, "migrateNotes", long.Parse(Get(fields, "scheduleTime")));
+                    return CsvStatus(zuid, "migrateNotes", long.Parse(fields["scheduleTime"]));
                 case "getTaskMigrationStatus":
-                    return CsvStatus(zuid, "migrateTask", long.Parse(Get(fields, "scheduleTime")));
+                    return CsvStatus(zuid, "migrateTask", long.Parse(fields["scheduleTime"]));
                 case "isUseUDSServer":
                     return "STATUS=success:UDS=" + conf["uds"] + ":CLUSTER=" + conf["cluster"];
                 case "isUseZMUDFSServer":

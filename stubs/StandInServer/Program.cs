@@ -7,7 +7,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Collections.Specialized;
 using System.Text;
+using System.Web;
 using System.Web.Script.Serialization;
 using GarlaRo.Common;
 
@@ -62,14 +64,16 @@ namespace GarlaRo.StandIn
         private void Handle(HttpListenerContext context)
         {
             var request = context.Request;
-            var body = new MemoryStream();
-            request.InputStream.CopyTo(body);
-            var fields = ParseForm(request.Url.Query.TrimStart('?'));
+            var bodyStream = new MemoryStream();
+            request.InputStream.CopyTo(bodyStream);
+            byte[] body = bodyStream.ToArray();
+            var fields = HttpUtility.ParseQueryString(request.Url.Query);
             if ((request.ContentType ?? "").StartsWith("application/x-www-form-urlencoded"))
             {
-                foreach (var field in ParseForm(Encoding.UTF8.GetString(body.ToArray())))
+                var form = HttpUtility.ParseQueryString(Encoding.UTF8.GetString(body));
+                foreach (string key in form)
                 {
-                    fields[field.Key] = field.Value;
+                    fields[key] = form[key];
                 }
             }
 
@@ -89,7 +93,7 @@ namespace GarlaRo.StandIn
                 }
                 else
                 {
-                    answer = Migration(path, fields, body.ToArray(), request.ContentType);
+                    answer = Migration(path, fields, body, request.ContentType);
                 }
                 if (answer == null)
                 {
@@ -102,7 +106,7 @@ namespace GarlaRo.StandIn
                 status = 400;
                 answer = e.Message;
             }
-            Console.WriteLine(request.HttpMethod + " " + path + " " + Get(fields, "mode") + " -> " + status);
+            Console.WriteLine(request.HttpMethod + " " + path + " " + fields["mode"] + " -> " + status);
 
             byte[] bytes = Encoding.UTF8.GetBytes(answer);
             context.Response.StatusCode = status;
@@ -111,12 +115,12 @@ namespace GarlaRo.StandIn
             context.Response.Close();
         }
 
-        private string Accounts(string path, Dictionary<string, string> fields)
+        private string Accounts(string path, NameValueCollection fields)
         {
             switch (path)
             {
                 case "/oauth/v3/device/code":
-                    if (Get(fields, "client_id") != conf["client_id"])
+                    if (fields["client_id"] != conf["client_id"])
                     {
                         return JSON.Serialize(new { error = "invalid_client" });
                     }
@@ -124,7 +128,7 @@ namespace GarlaRo.StandIn
                     deviceCodes.Add(deviceCode);
                     return JSON.Serialize(new { user_code = NewKey().Substring(0, 8).ToUpper(), device_code = deviceCode });
                 case "/oauth/v3/device/token":
-                    if (!deviceCodes.Contains(Get(fields, "code") ?? "") || Get(fields, "client_id") != conf["client_id"] || Get(fields, "client_secret") != conf["client_secret"])
+                    if (!deviceCodes.Contains(fields["code"] ?? "") || fields["client_id"] != conf["client_id"] || fields["client_secret"] != conf["client_secret"])
                     {
                         return JSON.Serialize(new { error = "invalid_code" });
                     }
@@ -132,7 +136,7 @@ namespace GarlaRo.StandIn
                     refreshTokens.Add(refreshToken);
                     return JSON.Serialize(new { access_token = NewAccessToken(), refresh_token = refreshToken });
                 case "/oauth/v2/token":
-                    if (Get(fields, "grant_type") != "refresh_token" || !refreshTokens.Contains(Get(fields, "refresh_token") ?? ""))
+                    if (fields["grant_type"] != "refresh_token" || !refreshTokens.Contains(fields["refresh_token"] ?? ""))
                     {
                         return JSON.Serialize(new { error = "invalid_code" });
                     }
@@ -159,25 +163,6 @@ namespace GarlaRo.StandIn
         private long NextId()
         {
             return nextId++;
-        }
-
-        private static string Get(Dictionary<string, string> fields, string key)
-        {
-            string value;
-            return fields.TryGetValue(key, out value) ? value : null;
-        }
-
-        private static Dictionary<string, string> ParseForm(string text)
-        {
-            var fields = new Dictionary<string, string>();
-            foreach (string pair in text.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                int index = pair.IndexOf('=');
-                string key = index < 0 ? pair : pair.Substring(0, index);
-                string value = index < 0 ? "" : pair.Substring(index + 1);
-                fields[Uri.UnescapeDataString(key.Replace('+', ' '))] = Uri.UnescapeDataString(value.Replace('+', ' '));
-            }
-            return fields;
         }
     }
 }
