@@ -326,7 +326,7 @@ namespace GarlaRo.Core
 					 httpRequest.SetContentType(HTTPRequestContent.ContentType.FORM);
 					 var headerDictionary = new Dictionary<string, string>() { { "Authorization", accessToken } };
 					 HTTPResponseContent httpResponse = HttpClient.SendPostRequest(endPoint, headerDictionary, httpRequest);
-					 // A non-OK status skips parsing, and the method returns "" without throwing.
+					 // A non-OK status skips parsing and fails the call.
 					 if (httpResponse.GetStatus() == HttpStatusCode.OK)
 					 {
 						 stringResponse = httpResponse.GetResponseAsString();
@@ -358,8 +358,11 @@ namespace GarlaRo.Core
 							 }
 						 }
 					 }
-					 // A non-OK HTTP status is not treated as an error here, and taskId comes back
-					 // as "".
+					 else
+					 {
+						 TryAndLogResponse(httpResponse);
+						 throw new GarlaRoException("Error in starting migration");
+					 }
 					 return taskId;
 				 }
 				 catch (GarlaRoException e)
@@ -405,7 +408,7 @@ namespace GarlaRo.Core
 					httpRequest.SetContentType(HTTPRequestContent.ContentType.FORM);
 					var headerDictionary = new Dictionary<string, string>() { { "Authorization", accessToken } };
 					HTTPResponseContent httpResponse = HttpClient.SendPostRequest(endPoint, headerDictionary, httpRequest);
-					// The same parsing as StartMigration applies. A non-OK status returns "".
+					// The same parsing as StartMigration applies. A non-OK status fails the call.
 					if (httpResponse.GetStatus() == HttpStatusCode.OK)
 					{
 						stringResponse = httpResponse.GetResponseAsString();
@@ -430,6 +433,11 @@ namespace GarlaRo.Core
 								throw new GarlaRoException("Error in starting migration");
 							}
 						}
+					}
+					else
+					{
+						TryAndLogResponse(httpResponse);
+						throw new GarlaRoException("Error in starting migration");
 					}
 					return taskId;
 				}

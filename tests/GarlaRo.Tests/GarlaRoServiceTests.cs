@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using GarlaRo.Common;
 using Xunit;
 
 namespace GarlaRo.Tests
@@ -39,22 +40,26 @@ namespace GarlaRo.Tests
         public void StartMigration()
         {
             Serve("STATUS=success:TASKID=t1");
+            Server.Answer(500, "down");
             Assert.Equal("t1", Service.StartMigration(User, "5", "j1", 99));
             Assert.Equal("startPSTMigration", Form("mode"));
             Assert.Equal("j1", Form("jobId"));
             Assert.Equal("99", Form("scheduledTime"));
             Assert.Equal("5", Form("zuid"));
+            Assert.Throws<GarlaRoException>(() => Service.StartMigration(User, "5", "j1", 99));
         }
 
         [Fact]
         public void StartPersonalArchiveMigration()
         {
             Serve("STATUS=success:TASKID=t2");
+            Server.Answer(500, "down");
             Assert.Equal("t2", Service.StartPersonalArchiveMigration(User, null, "j1", 99, "box", "zip", true));
             Assert.Equal("startPersonalArchiveImport", Form("mode"));
             Assert.Equal("box", Form("archiveName"));
             Assert.Equal("zip", Form("archiveType"));
             Assert.Equal("True", Form("isAdminImport"));
+            Assert.Throws<GarlaRoException>(() => Service.StartPersonalArchiveMigration(User, null, "j1", 99, "box", "zip", true));
         }
 
         [Fact]
