@@ -66,31 +66,43 @@ namespace GarlaRo.Core
                 httpWebRequest2.Credentials = System.Net.CredentialCache.DefaultCredentials;
 
                 Stream stream = httpWebRequest2.GetRequestStream();
-                // The part header starts with a line break before the boundary, and a blank line
-                // ends the part headers before the file bytes.
-                string header = string.Format(Environment.NewLine + "--" + boundary + Environment.NewLine + "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"" + Environment.NewLine + "Content-Type: \"{2}\"" + Environment.NewLine + Environment.NewLine, paramName, Path.GetFileName(file), contentType);
-                byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(header);
-                stream.Write(headerbytes, 0, headerbytes.Length);
-                using (var fileStream = new FileStream(file, FileMode.Open, FileAccess.Read))
+                try
                 {
-                    var buffer = new byte[4096];
-                    var bytesRead = 0;
-                    while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) != 0)
+                    // The part header starts with a line break before the boundary, and a blank line
+                    // ends the part headers before the file bytes.
+                    string header = string.Format(Environment.NewLine + "--" + boundary + Environment.NewLine + "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"" + Environment.NewLine + "Content-Type: {2}" + Environment.NewLine + Environment.NewLine, paramName, Path.GetFileName(file), contentType);
+                    byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(header);
+                    stream.Write(headerbytes, 0, headerbytes.Length);
+                    using (var fileStream = new FileStream(file, FileMode.Open, FileAccess.Read))
                     {
-                        stream.Write(buffer, 0, bytesRead);
+                        var buffer = new byte[4096];
+                        var bytesRead = 0;
+                        while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) != 0)
+                        {
+                            stream.Write(buffer, 0, bytesRead);
+                        }
                     }
+                    // A trailing "--" after the boundary marks the last part; the service needs it to
+                    // know the body has ended.
+                    byte[] boundarybytesEnd = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--" + Environment.NewLine);
+                    stream.Write(boundarybytesEnd, 0, boundarybytesEnd.Length);
                 }
-                // A trailing "--" after the boundary marks the last part; the service needs it to
-                // know the body has ended.
-                byte[] boundarybytesEnd = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--" + Environment.NewLine);
-                stream.Write(boundarybytesEnd, 0, boundarybytesEnd.Length);
+                catch
+                {
+                    // A failed write aborts the request, which releases its stream and connection.
+                    httpWebRequest2.Abort();
+                    throw;
+                }
                 // The stream must be closed before GetResponse so the request body is complete.
                 stream.Close();
                 WebResponse wresp = null;
                 try
                 {
                     wresp = httpWebRequest2.GetResponse();
-                    return new StreamReader(wresp.GetResponseStream()).ReadToEnd();
+                    using (var reader = new StreamReader(wresp.GetResponseStream()))
+                    {
+                        return reader.ReadToEnd();
+                    }
                 }
                 catch (Exception ex)
                 {
