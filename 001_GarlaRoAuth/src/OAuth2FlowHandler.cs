@@ -74,12 +74,12 @@ namespace GarlaRo.Auth
 
             OAuth2Token result = OAuth2Util.GetAccessTokenFromRefreshToken(this.oauth2App.AccountsUrl, this.oauth2App.ClientId, this.oauth2App.ClientSecret, oAuth2Token.RefreshToken, this.requestPoster);
 
-            result.TokenRefresher = GetAccessTokenRefresher();
-
             if (result == null || String.IsNullOrEmpty(result.AccessToken))
             {
                 throw new Exception("Authentication Failure");
             }
+
+            result.TokenRefresher = GetAccessTokenRefresher();
 
             return result;
         }
