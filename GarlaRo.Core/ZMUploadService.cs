@@ -41,7 +41,7 @@ namespace GarlaRo.Core
             return null;
         }
 
-        private string UploadFileAsPart(string url, string file, string paramName, string contentType, String accesssToken)
+        private string UploadFileAsPart(string url, string file, string paramName, string contentType, String accessToken)
         {
             // The boundary is built once, so every retry of the same file reuses it. Ticks in hex,
             // e.g. 255 ticks gives "ff".
@@ -54,18 +54,18 @@ namespace GarlaRo.Core
             {
                 // A fresh request is built on every pass because a request stream cannot be
                 // written twice.
-                HttpWebRequest httpWebRequest2 = HttpClient.GetWebRequest(url, "POST");
-                httpWebRequest2.Referer = Referer;
-                httpWebRequest2.Headers.Add("Origin", Origin);
-                httpWebRequest2.Headers.Add("Authorization", "Evdeza-oauthtoken " + accesssToken);
-                httpWebRequest2.Headers.Add("x-filename", "file.zip");
+                HttpWebRequest httpWebRequest = HttpClient.GetWebRequest(url, "POST");
+                httpWebRequest.Referer = Referer;
+                httpWebRequest.Headers.Add("Origin", Origin);
+                httpWebRequest.Headers.Add("Authorization", "Evdeza-oauthtoken " + accessToken);
+                httpWebRequest.Headers.Add("x-filename", "file.zip");
 
-                httpWebRequest2.ContentType = "multipart/form-data; boundary=" + boundary;
-                httpWebRequest2.Method = "POST";
-                httpWebRequest2.KeepAlive = true;
-                httpWebRequest2.Credentials = System.Net.CredentialCache.DefaultCredentials;
+                httpWebRequest.ContentType = "multipart/form-data; boundary=" + boundary;
+                httpWebRequest.Method = "POST";
+                httpWebRequest.KeepAlive = true;
+                httpWebRequest.Credentials = System.Net.CredentialCache.DefaultCredentials;
 
-                Stream stream = httpWebRequest2.GetRequestStream();
+                Stream stream = httpWebRequest.GetRequestStream();
                 try
                 {
                     // The part header starts with a line break before the boundary, and a blank line
@@ -90,7 +90,7 @@ namespace GarlaRo.Core
                 catch
                 {
                     // A failed write aborts the request, which releases its stream and connection.
-                    httpWebRequest2.Abort();
+                    httpWebRequest.Abort();
                     throw;
                 }
                 // The stream must be closed before GetResponse so the request body is complete.
@@ -98,7 +98,7 @@ namespace GarlaRo.Core
                 WebResponse wresp = null;
                 try
                 {
-                    wresp = httpWebRequest2.GetResponse();
+                    wresp = httpWebRequest.GetResponse();
                     using (var reader = new StreamReader(wresp.GetResponseStream()))
                     {
                         return reader.ReadToEnd();
@@ -130,7 +130,7 @@ namespace GarlaRo.Core
                 }
                 finally
                 {
-                    httpWebRequest2 = null;
+                    httpWebRequest = null;
                 }
             }
             return null;
