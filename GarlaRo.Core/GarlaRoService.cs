@@ -75,10 +75,10 @@ namespace GarlaRo.Core
 						}
 					}
 				}
-				catch (GarlaRoException o)
+				catch (GarlaRoException e)
 				{
-					EvdezaMailLogger.WriteException(o);
-					throw o;
+					EvdezaMailLogger.WriteException(e);
+					throw e;
 				}
 				catch (Exception e)
 				{
@@ -108,9 +108,9 @@ namespace GarlaRo.Core
 					var ulist = "";
 					// The emails are joined with commas and the trailing comma is dropped. For
 					// example, ["a@x","b@y"] becomes "a@x,b@y".
-					for (int lp = 0; lp <= emailList.GetUpperBound(0); lp++)
+					for (int i = 0; i <= emailList.GetUpperBound(0); i++)
 					{
-						ulist += emailList[lp] + ",";
+						ulist += emailList[i] + ",";
 					}
 					// An empty emailList makes ulist "" and Substring(0, -1) throws. That surfaces
 					// as a wrapped GarlaRoException, not an empty result.
@@ -129,7 +129,7 @@ namespace GarlaRo.Core
 						EvdezaMailLogger.WriteLog("urlResponse" + stringResponse);
 						string resultInfo = null;
 						string[] infoArr = null;
-						String[] atwork;
+						String[] emailAndZuid;
 
 						infoArr = stringResponse.Split(':');
 
@@ -148,13 +148,13 @@ namespace GarlaRo.Core
 								throw new GarlaRoException(MessageResource.GetMessage("zmutils_VerifyAccountWithServer_unable", "Unable to verify the user status"));
 							}
 
-							for (int lp = 0; lp <= infoArr.GetUpperBound(0); lp++)
+							for (int i = 0; i <= infoArr.GetUpperBound(0); i++)
 							{
 								// Each entry is "email|value". An entry without '|' throws
 								// IndexOutOfRange, and a repeated email throws on Add. Either one
 								// aborts the whole call.
-								atwork = infoArr[lp].Split('|');
-								resultList.Add(atwork[0], atwork[1]);
+								emailAndZuid = infoArr[i].Split('|');
+								resultList.Add(emailAndZuid[0], emailAndZuid[1]);
 							}
 						}
 						else
@@ -244,8 +244,8 @@ namespace GarlaRo.Core
 							// text "Invalid Org admin" is accepted, and it returns the remaining
 							// segments with isOrgAdmin false. Any other reason is a format error.
 							domainInfo = infoArr[2];
-							var tmpInfoArr = domainInfo.Split('=');
-							if (tmpInfoArr[1] == "Invalid Org admin")
+							var reasonArr = domainInfo.Split('=');
+							if (reasonArr[1] == "Invalid Org admin")
 							{
 								isOrgAdminInternal = false;
 							}
@@ -648,15 +648,15 @@ namespace GarlaRo.Core
 								// "COUNTS=[12=5|3,14=0|0]" gives {12:["5","3"], 14:["0","0"]}.
 								String folderRes = infoArr[1].Substring(infoArr[1].IndexOf('=') + 1).Replace("[", "").Replace("]", "").Trim();
 								string[] messageCounts = folderRes.Split(',');
-								string[] atwork;
+								string[] counts;
 								string[] countPair;
 								foreach (String messageCount in messageCounts)
 								{
 									countPair = messageCount.Split('=');
-									atwork = countPair[1].Split('|');
+									counts = countPair[1].Split('|');
 									// The folder id must parse as a long and each value needs a
 									// '|'. A repeated folder id throws on Add.
-									resultList.Add(Convert.ToInt64(countPair[0]), new string[] { atwork[0], atwork[1] });
+									resultList.Add(Convert.ToInt64(countPair[0]), new string[] { counts[0], counts[1] });
 								}
 							}
 							else
@@ -1141,32 +1141,32 @@ namespace GarlaRo.Core
 		/// Unlike the other calls, zuid is a long here and is always sent, even when zero. The
 		/// reply is JSON instead of key=value segments.
 		/// </summary>
-		public Dictionary<string, long> CheckAndAddFolders(UserContext usrcontext, long zuid, string[] folderPathArr)
+		public Dictionary<string, long> CheckAndAddFolders(UserContext userContext, long zuid, string[] folderPathArr)
 		{
 			return CheckResilienceAndExecuteNonRealTime(delegate ()
 			{
-				var methodname = "CheckAndAddFolders";
-				var folderpaths = new Dictionary<string, long>();
-				EvdezaMailLogger.WriteLog(CLASSNAME, methodname, "Entry", folderPathArr.Count() + "");
+				var methodName = "CheckAndAddFolders";
+				var folderIds = new Dictionary<string, long>();
+				EvdezaMailLogger.WriteLog(CLASSNAME, methodName, "Entry", folderPathArr.Count() + "");
 				try
 				{
-					var accesstoken = AuthHeaderUtil.GetAuthorizationHeaderValue(usrcontext);
-					var endpoint = GarlaRoEndpoint;
-					JArray folderarr = new JArray();
+					var accessToken = AuthHeaderUtil.GetAuthorizationHeaderValue(userContext);
+					var endPoint = GarlaRoEndpoint;
+					JArray folderArr = new JArray();
 					foreach (var folder in folderPathArr)
 					{
-						folderarr.Add(folder);
+						folderArr.Add(folder);
 					}
 					// The paths are sent as one JSON array string in a single form field.
-					string folder_paths = folderarr.ToString();
-					var requestparams = new Dictionary<string, string>();
-					requestparams.Add("zuid", Convert.ToString(zuid));
-					requestparams.Add("mode", "bulkCheckAndAddFolder");
-					requestparams.Add("folderPaths", folder_paths);
-					var headerDictionary = new Dictionary<string, string>() { { "Authorization", accesstoken } };
-					var httpRequest = new HTTPRequestContent(requestparams);
+					string folderPaths = folderArr.ToString();
+					var requestParams = new Dictionary<string, string>();
+					requestParams.Add("zuid", Convert.ToString(zuid));
+					requestParams.Add("mode", "bulkCheckAndAddFolder");
+					requestParams.Add("folderPaths", folderPaths);
+					var headerDictionary = new Dictionary<string, string>() { { "Authorization", accessToken } };
+					var httpRequest = new HTTPRequestContent(requestParams);
 					httpRequest.SetContentType(HTTPRequestContent.ContentType.FORM);
-					HTTPResponseContent httpResponse = HttpClient.SendPostRequest(endpoint, headerDictionary, httpRequest);
+					HTTPResponseContent httpResponse = HttpClient.SendPostRequest(endPoint, headerDictionary, httpRequest);
 					if (httpResponse.GetStatus() == HttpStatusCode.OK)
 					{
 						string response = httpResponse.GetResponseAsString();
@@ -1176,11 +1176,11 @@ namespace GarlaRo.Core
 						if (res["status"] != null && res["status"].Value<string>().Equals("success") && res["result"] != null)
 						{
 							JObject result = res["result"].Value<JObject>();
-							foreach (var folderpath in result.Properties().Select(p => p.Name).ToList())
+							foreach (var folderPath in result.Properties().Select(p => p.Name).ToList())
 							{
 								// Each result property maps a path to its folder id. The cast
 								// throws if a value is not numeric.
-								folderpaths.Add(folderpath, (long)result[folderpath]);
+								folderIds.Add(folderPath, (long)result[folderPath]);
 							}
 						}
 					}
@@ -1194,8 +1194,8 @@ namespace GarlaRo.Core
 					EvdezaMailLogger.WriteException(e);
 					throw new GarlaRoException(e);
 				}
-				EvdezaMailLogger.WriteLog(CLASSNAME, methodname, "Exit");
-				return folderpaths;
+				EvdezaMailLogger.WriteLog(CLASSNAME, methodName, "Exit");
+				return folderIds;
 			});
 		}
 
@@ -1267,7 +1267,7 @@ namespace GarlaRo.Core
 				 var methodName = "IsUDSEnabled";
 				 var accessToken = AuthHeaderUtil.GetAuthorizationHeaderValue(userContext);
 				 var endPoint = GarlaRoEndpoint;
-				 bool isUDSEnabled = false;
+				 bool isZMUDFSEnabled = false;
 				 EvdezaMailLogger.WriteLog(CLASSNAME, methodName, "Enter");
 				 try
 				 {
@@ -1285,7 +1285,7 @@ namespace GarlaRo.Core
 							 // The bool is read from the second segment. A reply that is missing
 							 // it throws and is wrapped.
 							 arr = arr[1].Split('=');
-							 isUDSEnabled = bool.Parse(arr[1]);
+							 isZMUDFSEnabled = bool.Parse(arr[1]);
 						 }
 						 else
 						 {
@@ -1304,9 +1304,9 @@ namespace GarlaRo.Core
 				 }
 				 finally
 				 {
-					 EvdezaMailLogger.WriteLog(CLASSNAME, methodName, "Exit", "" + isUDSEnabled);
+					 EvdezaMailLogger.WriteLog(CLASSNAME, methodName, "Exit", "" + isZMUDFSEnabled);
 				 }
-				 return isUDSEnabled;
+				 return isZMUDFSEnabled;
 			 });
 		}
 
