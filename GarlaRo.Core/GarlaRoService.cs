@@ -60,8 +60,7 @@ namespace GarlaRo.Core
 						// Line breaks are removed first so the status comparison and the zuid do
 						// not carry trailing newlines.
 						string s = stringResponse.Replace(Environment.NewLine, "").Replace("\r", "");
-						string[] arr = null;
-						arr = s.Split(':');
+						string[] arr = s.Split(':');
 						// The status must equal lowercase "success". Any other value, including
 						// "SUCCESS", is an error.
 						if (arr[0].Substring(arr[0].IndexOf('=') + 1) == "success")
@@ -128,10 +127,7 @@ namespace GarlaRo.Core
 						stringResponse = stringResponse.Replace("\r", "");
 						EvdezaMailLogger.WriteLog("urlResponse" + stringResponse);
 						string resultInfo = null;
-						string[] infoArr = null;
-						String[] emailAndZuid;
-
-						infoArr = stringResponse.Split(':');
+						string[] infoArr = stringResponse.Split(':');
 
 						if (infoArr[0] == "STATUS=SUCCESS")
 						{
@@ -153,7 +149,7 @@ namespace GarlaRo.Core
 								// Each entry is "email|value". An entry without '|' throws
 								// IndexOutOfRange, and a repeated email throws on Add. Either one
 								// aborts the whole call.
-								emailAndZuid = infoArr[i].Split('|');
+								string[] emailAndZuid = infoArr[i].Split('|');
 								resultList.Add(emailAndZuid[0], emailAndZuid[1]);
 							}
 						}
@@ -208,9 +204,8 @@ namespace GarlaRo.Core
 						EvdezaMailLogger.WriteLog(stringResponse, GarlaRoConstants.LEVEL_INFO);
 
 						string domainInfo = null;
-						string[] infoArr = null;
+						string[] infoArr = stringResponse.Split(':');
 						string[] userLimitArr = null;
-						infoArr = stringResponse.Split(':');
 
 						// A reply shaped like "STATUS=SUCCESS:DOMAINS=a.com,b.com:USERLIMIT=25"
 						// yields ["a.com","b.com"] and userLimit 25. The third segment is
@@ -332,9 +327,7 @@ namespace GarlaRo.Core
 						 stringResponse = httpResponse.GetResponseAsString();
 						 EvdezaMailLogger.WriteLog(stringResponse, GarlaRoConstants.LEVEL_INFO);
 
-						 string[] infoArr = null;
-
-						 infoArr = stringResponse.Split(':');
+						 string[] infoArr = stringResponse.Split(':');
 
 						 // The status is the text after the first '=' of the first segment and is
 						 // compared case-sensitively with "success".
@@ -414,9 +407,7 @@ namespace GarlaRo.Core
 						stringResponse = httpResponse.GetResponseAsString();
 						EvdezaMailLogger.WriteLog(stringResponse, GarlaRoConstants.LEVEL_INFO);
 
-						string[] infoArr = null;
-
-						infoArr = stringResponse.Split(':');
+						string[] infoArr = stringResponse.Split(':');
 
 						if (infoArr[0].Split('=')[1].Equals("success"))
 						{
@@ -483,9 +474,7 @@ namespace GarlaRo.Core
 						stringResponse = httpResponse.GetResponseAsString();
 						EvdezaMailLogger.WriteLog(stringResponse, GarlaRoConstants.LEVEL_INFO);
 
-						string[] infoArr = null;
-
-						infoArr = stringResponse.Split(':');
+						string[] infoArr = stringResponse.Split(':');
 
 						if (infoArr[0].Split('=')[1].Equals("success"))
 						{
@@ -561,7 +550,7 @@ namespace GarlaRo.Core
 					// from the server.
 					if (!string.IsNullOrEmpty(jobId))
 					{
-						requestParams.Add("jobId", jobId ?? "");
+						requestParams.Add("jobId", jobId);
 					}
 					// fileKey and fileSource are sent together, and only when fileKey is given.
 					if (!string.IsNullOrEmpty(fileKey))
@@ -648,12 +637,10 @@ namespace GarlaRo.Core
 								// "COUNTS=[12=5|3,14=0|0]" gives {12:["5","3"], 14:["0","0"]}.
 								String folderRes = infoArr[1].Substring(infoArr[1].IndexOf('=') + 1).Replace("[", "").Replace("]", "").Trim();
 								string[] messageCounts = folderRes.Split(',');
-								string[] counts;
-								string[] countPair;
 								foreach (String messageCount in messageCounts)
 								{
-									countPair = messageCount.Split('=');
-									counts = countPair[1].Split('|');
+									string[] countPair = messageCount.Split('=');
+									string[] counts = countPair[1].Split('|');
 									// The folder id must parse as a long and each value needs a
 									// '|'. A repeated folder id throws on Add.
 									resultList.Add(Convert.ToInt64(countPair[0]), new string[] { counts[0], counts[1] });
@@ -736,8 +723,7 @@ namespace GarlaRo.Core
 						// treat -1 as "no task started".
 						if (stringResponse != null && stringResponse.Contains("success"))
 						{
-							string[] infoArr = null;
-							infoArr = stringResponse.Split(':');
+							string[] infoArr = stringResponse.Split(':');
 							// A reply like "STATUS=success:TASKID=42" returns 42. long.Parse
 							// throws if the id is not numeric.
 							if (infoArr[0].Split('=')[1].Equals("success"))
@@ -808,8 +794,7 @@ namespace GarlaRo.Core
 						// A response without "success" returns -1.
 						if (stringResponse != null && stringResponse.Contains("success"))
 						{
-							string[] infoArr = null;
-							infoArr = stringResponse.Split(':');
+							string[] infoArr = stringResponse.Split(':');
 							if (infoArr[0].Split('=')[1].Equals("success"))
 							{
 								taskId = long.Parse(infoArr[1].Split('=')[1]);
@@ -943,10 +928,8 @@ namespace GarlaRo.Core
 					if (httpResponse.GetStatus() == HttpStatusCode.OK)
 					{
 						string stringResponse = httpResponse.GetResponseAsString();
-						string[] infoArr = null;
-						string[] msgArr = null;
-						infoArr = stringResponse.Split(':');
-						msgArr = infoArr[0].Split('=');
+						string[] infoArr = stringResponse.Split(':');
+						string[] msgArr = infoArr[0].Split('=');
 						if (msgArr[1].Equals("success"))
 						{
 							stringArr[0] = "success";
@@ -1017,10 +1000,8 @@ namespace GarlaRo.Core
 					if (httpResponse.GetStatus() == HttpStatusCode.OK)
 					{
 						string stringResponse = httpResponse.GetResponseAsString();
-						string[] infoArr = null;
-						string[] msgArr = null;
-						infoArr = stringResponse.Split(':');
-						msgArr = infoArr[0].Split('=');
+						string[] infoArr = stringResponse.Split(':');
+						string[] msgArr = infoArr[0].Split('=');
 						if (msgArr[1].Equals("success"))
 						{
 							stringArr[0] = "success";
@@ -1094,8 +1075,7 @@ namespace GarlaRo.Core
 					if (httpResponse.GetStatus() == HttpStatusCode.OK)
 					{
 						string stringResponse = httpResponse.GetResponseAsString();
-						string[] infoArr = null;
-						infoArr = stringResponse.Split(':');
+						string[] infoArr = stringResponse.Split(':');
 						if (infoArr[0].Split('=')[1].Equals("success"))
 						{
 							folderId = infoArr[1].Split('=')[1];
@@ -1218,8 +1198,7 @@ namespace GarlaRo.Core
 					 if (httpResponse.GetStatus() == HttpStatusCode.OK)
 					 {
 						 string s = httpResponse.GetResponseAsString().Replace(Environment.NewLine, "").Replace("\r", "");
-						 string[] arr = null;
-						 arr = s.Split(':');
+						 string[] arr = s.Split(':');
 						 if (arr[0].Substring(arr[0].IndexOf('=') + 1) == "success")
 						 {
 							 string[] valueArr = arr[1].Split('=');
@@ -1278,8 +1257,7 @@ namespace GarlaRo.Core
 					 if (httpResponse.GetStatus() == HttpStatusCode.OK)
 					 {
 						 var stringResponse=httpResponse.GetResponseAsString().Replace(Environment.NewLine, "").Replace("\r", "");
-						 string[] arr = null;
-						 arr = stringResponse.Split(':');
+						 string[] arr = stringResponse.Split(':');
 						 if (arr[0].Substring(arr[0].IndexOf('=') + 1) == "success")
 						 {
 							 // The bool is read from the second segment. A reply that is missing
