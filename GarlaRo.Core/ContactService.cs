@@ -79,9 +79,9 @@ namespace GarlaRo.Core
                     }
                 }
             }
-            catch (GarlaRoException ze)
+            catch (GarlaRoException e)
             {
-                throw ze;
+                throw e;
             }
             catch (Exception e)
             {
