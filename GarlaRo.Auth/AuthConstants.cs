@@ -164,12 +164,9 @@ namespace GarlaRo.Auth
 
         private static void SetValuesToConf(Dictionary<string, string> kvp)
         {
-            var con = AuthConstants.configuration;
             foreach (var item in kvp)
             {
-                var key = item.Key;
-                var value = item.Value;
-                con[key] = value;
+                configuration[item.Key] = item.Value;
             }
         }
     }

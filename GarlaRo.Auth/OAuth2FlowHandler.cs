@@ -10,13 +10,13 @@ namespace GarlaRo.Auth
 {
     public class OAuth2FlowHandler
     {
-        private HTTPClient httpUtil;
+        private HTTPClient httpClient;
 
         private OAuth2Util.HttpOAuth2RequestPoster requestPoster;
 
         private OAuth2App oauth2App = new OAuth2App();
 
-        public OAuth2FlowHandler(HTTPClient httpUtil, String accountsUrl, String clientId, String clientSecret, String scopes)
+        public OAuth2FlowHandler(HTTPClient httpClient, String accountsUrl, String clientId, String clientSecret, String scopes)
         {
             this.oauth2App.ClientId = clientId;
             this.oauth2App.ClientSecret = clientSecret;
@@ -25,15 +25,15 @@ namespace GarlaRo.Auth
             accountsUrl = accountsUrl.Remove(accountsUrl.Length - 1);
             this.oauth2App.AccountsUrl = accountsUrl;
 
-            this.requestPoster = new HttpOAuth2RequestPosterImpl(httpUtil);
-            this.httpUtil = httpUtil;
+            this.requestPoster = new HttpOAuth2RequestPosterImpl(httpClient);
+            this.httpClient = httpClient;
         }
 
-        public OAuth2FlowHandler(HTTPClient httpUtil, OAuth2App oauth2App)
+        public OAuth2FlowHandler(HTTPClient httpClient, OAuth2App oauth2App)
         {
-            this.httpUtil = httpUtil;
+            this.httpClient = httpClient;
             this.oauth2App = oauth2App;
-            this.requestPoster = new HttpOAuth2RequestPosterImpl(httpUtil);
+            this.requestPoster = new HttpOAuth2RequestPosterImpl(httpClient);
         }
 
         public DeviceToken GetDeviceToken()
@@ -92,9 +92,9 @@ namespace GarlaRo.Auth
         public class HttpOAuth2RequestPosterImpl : HttpOAuth2RequestPoster
         {
             private HTTPClient httpClient;
-            public HttpOAuth2RequestPosterImpl(HTTPClient httpUtil)
+            public HttpOAuth2RequestPosterImpl(HTTPClient httpClient)
             {
-                this.httpClient = httpUtil;
+                this.httpClient = httpClient;
             }
 
 
@@ -107,8 +107,7 @@ namespace GarlaRo.Auth
                 HTTPResponseContent response = this.httpClient.SendPostRequest(url, null, content);
                 if (response.GetStatus() == System.Net.HttpStatusCode.OK)
                 {
-                    string resBody = response.GetResponseAsString();
-                    return resBody;
+                    return response.GetResponseAsString();
                 }
                 return null;
             }

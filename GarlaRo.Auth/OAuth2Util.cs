@@ -101,7 +101,7 @@ namespace GarlaRo.Auth
             if (jsonDict.ContainsKey("access_token"))
             {
                 authToken.RefreshToken = refreshToken;
-                authToken.AccessToken = jsonDict["access_token"].ToString(); ;
+                authToken.AccessToken = jsonDict["access_token"].ToString();
                 authToken.CreatedTime = DateTimeUtl.GetCurrentUnixTimeStamp();
             }
             else
